@@ -75,7 +75,7 @@ namespace CubexLauncher
                 startInfo.CreateNoWindow = true;
                 startInfo.UseShellExecute = false;
                 
-                Process.Start(startInfo);
+                bridgeProcess = Process.Start(startInfo);
                 // Gives the bridge a short head start before polling; the readiness loop does the
                 // actual waiting.
                 Thread.Sleep(500); 
